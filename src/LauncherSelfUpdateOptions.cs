@@ -29,7 +29,7 @@ internal sealed record LauncherSelfUpdateOptions(
         var root = LauncherSelfUpdateStorage.Canonical(InstallRoot);
         LauncherSelfUpdateStorage.NoReparse(root);
         // Recovery skips the registration lookup. Instead, the canonical root must equal the
-        // canonical recovery root, `LauncherPath` must match the root's `IxdeNo.exe` child as a
+        // canonical recovery root, `LauncherPath` must match the root's `LauncherName` child as a
         // case-insensitive string without being canonicalized, and the parent must be an existing
         // `.exe`.
         if (Recovery)
@@ -40,7 +40,7 @@ internal sealed record LauncherSelfUpdateOptions(
                     StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(
                     LauncherPath,
-                    LauncherSelfUpdateStorage.Child(root, "IxdeNo.exe"),
+                    LauncherSelfUpdateStorage.Child(root, LauncherSelfUpdateStorage.LauncherName),
                     StringComparison.OrdinalIgnoreCase)
                 || !parent.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
                 || !File.Exists(parent))
@@ -53,7 +53,7 @@ internal sealed record LauncherSelfUpdateOptions(
         // catch it to refuse the update.
         if (!IsRegistered(root) || !string.Equals(
                 LauncherPath,
-                LauncherSelfUpdateStorage.Child(root, "IxdeNo.exe"),
+                LauncherSelfUpdateStorage.Child(root, LauncherSelfUpdateStorage.LauncherName),
                 StringComparison.OrdinalIgnoreCase) || !File.Exists(LauncherPath))
             throw new InvalidDataException("Automatic launcher updates require a matching current-user installer registration.");
     }

@@ -38,7 +38,7 @@ internal static class LauncherSelfUpdateRecovery {
     string parent = LauncherSelfUpdateStorage.Canonical(parentPath);
     LauncherSelfUpdateStorage.NoReparse(parent);
     string root = ResolveInstallRoot();
-    return new LauncherSelfUpdateOptions(root, LauncherSelfUpdateStorage.Child(root, "IxdeNo.exe"), version, publicKey) { Recovery = true, ParentLauncherPath = parent };
+    return new LauncherSelfUpdateOptions(root, LauncherSelfUpdateStorage.Child(root, LauncherSelfUpdateStorage.LauncherName), version, publicKey) { Recovery = true, ParentLauncherPath = parent };
   }
 }
 }

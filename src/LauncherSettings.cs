@@ -69,6 +69,26 @@ public sealed partial record LauncherSettings
         : "Client updates are not configured. An authenticated HTTPS patch feed with one trust mode is required.";
 
     /// <summary>
+    /// Holds the public-key rules of the launcher's own update feed: an RSA-3072 key in
+    /// RSAKeyValue XML with exponent 65537. Anything those rules refuse is not a feed key.
+    /// </summary>
+    internal static bool IsPublicFeedKey(string? value)
+    {
+        try
+        {
+            using var key = LauncherSelfUpdateFeed.LoadPublicKey(value ?? "");
+            return true;
+        }
+        catch (Exception exception) when (exception is InvalidDataException or
+                                          FormatException or
+                                          System.Xml.XmlException or
+                                          CryptographicException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Null or relative values fail TryCreate. Embedded user info or a fragment also rejects an
     /// otherwise valid https URL.
     /// </summary>
@@ -78,6 +98,8 @@ public sealed partial record LauncherSettings
         uri.UserInfo.Length == 0 &&
         uri.Fragment.Length == 0;
 }
+
+public enum LauncherTheme { Elyos, Asmodian }
 
 public sealed class LauncherThemePreference
 {

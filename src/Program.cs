@@ -16,6 +16,19 @@ using System.Windows;
 
 namespace QuaviNo.Launcher;
 
+public enum PatchUpdateState
+{
+    NotConfigured,
+    Unchecked,
+    Checking,
+    Available,
+    Current,
+    Installing,
+    Installed,
+    CheckFailed,
+    InstallFailed,
+}
+
 public sealed record PatchUpdateResult(
     PatchUpdateState State,
     string PackageId,

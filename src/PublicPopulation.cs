@@ -21,6 +21,8 @@ using System.Threading.Tasks;
 
 namespace QuaviNo.Launcher;
 
+public enum PublicPopulationState { Fresh, Stale, Unknown, NotApplicable }
+
 /// <summary>
 /// Parse attaches a count only to Fresh views; every other state carries null.
 /// </summary>

@@ -6,6 +6,8 @@ using System;
 
 namespace QuaviNo.Launcher;
 
+public enum PublicRealmState { Online, Offline, Degraded, Unknown, NotApplicable }
+
 public sealed record PublicRealmStatusView(PublicRealmState State, string Detail, DateTimeOffset? ObservedAt);
 
 public sealed class PublicRealmSnapshot

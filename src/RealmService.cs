@@ -516,6 +516,53 @@ public sealed partial class RealmService
     private static (bool RunningClient, string? Issue) InspectClients() => InspectClients(ReadAionCandidates);
 
     /// <summary>
+    /// Decides from the launch state and the candidate processes, disposing each candidate. A
+    /// launched client that has exited, or an unverified PID that is confirmed gone, clears the
+    /// launch guard; a pending launch without a confirmed PID, an unconfirmed PID or an unreadable
+    /// candidate leaves the running state unknown.
+    /// </summary>
+    internal static (bool RunningClient, string? Issue) InspectClients(Func<Process[]> readCandidates)
+    {
+        const string unknown = "The game's running state could not be confirmed. Close Aion yourself, then choose Check again.";
+        lock (StateLock)
+        {
+            if (launchedClient is not null)
+            {
+                try
+                {
+                    launchedClient.Refresh();
+                    if (!launchedClient.HasExited) return (true, null);
+                }
+                catch (Exception ex) when (ex is Win32Exception or InvalidOperationException) { return (false, unknown); }
+                launchedClient.Dispose();
+                launchedClient = null;
+                launchPending = false;
+            }
+            if (unverifiedClientId is { } id)
+            {
+                if (!ConfirmExitedOrReused(id)) return (false, unknown);
+                unverifiedClientId = null;
+                launchPending = false;
+            }
+            if (launchPending) return (false, "A client launch was not confirmed. Another launch is blocked for this launcher session.");
+        }
+        Process[] candidates;
+        try { candidates = readCandidates(); }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or PlatformNotSupportedException) { return (false, unknown); }
+        var running = false;
+        string? issue = null;
+        foreach (var candidate in candidates)
+        {
+            using (candidate)
+            {
+                try { running |= !candidate.HasExited; }
+                catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or NotSupportedException) { issue = unknown; }
+            }
+        }
+        return running ? (true, null) : (false, issue);
+    }
+
+    /// <summary>
     /// The caller owns and must dispose every returned Process; if collecting fails, the ones
     /// already gathered are disposed here before rethrowing.
     /// </summary>
@@ -673,4 +720,12 @@ public sealed partial class RealmService
             return "The Aion client executable is missing.";
         return "The script reported an error.";
     }
+}
+
+/// <summary>The game client's process names, as the client start scripts start it.</summary>
+internal static class ClientProcessIdentity
+{
+    internal static readonly string[] Names = ["aion.bin"];
+
+    internal static bool Candidate(string name) => Names.Contains(name, StringComparer.OrdinalIgnoreCase);
 }
