@@ -155,11 +155,15 @@ public sealed class PublicPopulationClient : IDisposable
         // The observation may be at most five seconds ahead of now, and the validity window must
         // be positive and no longer than 45 seconds.
         Require(observedAt <= now.AddSeconds(5) && expiresAt > observedAt && expiresAt - observedAt <= TimeSpan.FromSeconds(45));
+        // A count, when present, must be an integer from 0 to 100000 inclusive, whatever the
+        // report's age.
+        var hasCount = root.TryGetProperty("onlinePlayers", out var count);
+        Require(!hasCount || count.ValueKind == JsonValueKind.Number && count.TryGetInt32(out var players) && players is >= 0 and <= 100000);
         // A report marked stale, or already expired at now, keeps its timestamps but needs no
         // count.
         if (state == "stale" || expiresAt <= now) return new PublicPopulationSnapshot(PublicPopulationState.Stale, null, "Player count is stale; waiting for a fresh report.", observedAt, expiresAt);
-        // A Fresh report must carry an integer count from 0 to 100000 inclusive.
-        Require(root.TryGetProperty("onlinePlayers", out var count) && count.ValueKind == JsonValueKind.Number && count.TryGetInt32(out var players) && players is >= 0 and <= 100000);
+        // A Fresh report must carry the count.
+        Require(hasCount);
         return new PublicPopulationSnapshot(PublicPopulationState.Fresh, count.GetInt32(), "Players in the world; bots excluded.", observedAt, expiresAt);
     }
 
