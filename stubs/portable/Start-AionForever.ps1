@@ -1,5 +1,5 @@
-# Stand-in for the portable package's Start-AionForever.ps1. It starts the game client only when
-# the patch recorded in the client folder's patch.json (see Update-AionForever.ps1) is the one the
+# Stand-in for the portable package's start script. It starts the game client only when
+# the patch recorded in the client folder's patch.json (see the update stand-in beside it) is the one the
 # launcher verified, and the server address is usable; otherwise it prints the blocked status and
 # reason. The game client's stand-in is a copy of this machine's `sleep` named aion.bin, running
 # from the client folder, whose PID it prints.

@@ -1,4 +1,4 @@
-# Stand-in for the portable package's Update-AionForever.ps1, which checks and installs game client
+# Stand-in for the portable package's update script, which checks and installs game client
 # patches. Its feed is the folder patch-feed beside this script: the FeedUrl's file name there is a
 # manifest {"packageId", "channel", "archive"} pinned by -FeedSha256, or signed by -FeedPublicKey
 # (RSA-SHA256 in "<manifest>.sig") for -Channel. The archive (a zip beside it) is expanded into the

@@ -1,6 +1,6 @@
 #!/bin/sh
 # Stand-in for the launcher's installer (setup.exe). It takes the installer's switches and installs
-# the launcher carried in base64 after the __PAYLOAD__ line as AionForeverLauncher.exe in the /DIR=
+# the launcher carried in base64 after the __PAYLOAD__ line under the launcher's exe name in the /DIR=
 # folder. Publish-Feed.ps1 appends that payload.
 dir=
 for argument in "$@"; do case "$argument" in /DIR=*) dir=${argument#/DIR=} ;; esac; done
