@@ -1,8 +1,8 @@
 # Stand-in for the portable package's start script. It starts the game client only when
 # the patch recorded in the client folder's patch.json (see the update stand-in beside it) is the one the
 # launcher verified, and the server address is usable; otherwise it prints the blocked status and
-# reason. The game client's stand-in is a copy of this machine's `sleep` named aion.bin, running
-# from the client folder, whose PID it prints.
+# reason. The game client's stand-in is started by stubs/scripts/start-client.ps1, copied beside
+# this script.
 param([Parameter(Mandatory)][string]$ClientRoot, [Parameter(Mandatory)][string]$ServerHost, [int]$LoginPort,
     [Parameter(Mandatory)][string]$ExpectedPackageId, [Parameter(Mandatory)][string]$ExpectedArchiveSha256)
 $ErrorActionPreference = 'Stop'
@@ -11,9 +11,5 @@ $installed = if (Test-Path $marker) { Get-Content $marker -Raw | ConvertFrom-Jso
 $reason = if ($installed.packageId -ne $ExpectedPackageId -or $installed.archiveSha256 -ne $ExpectedArchiveSha256) { 'the installed patch is not the verified one.' }
     elseif ($LoginPort -lt 1 -or $LoginPort -gt 65535 -or [Uri]::CheckHostName($ServerHost) -eq 'Unknown') { "the server address $ServerHost`:$LoginPort is invalid." }
 if ($reason) { 'AF_LAUNCH_STATUS=blocked'; "Launch blocked: $reason"; exit 2 }
-$folder = Join-Path ([IO.Path]::GetTempPath()) ('game-client-' + [guid]::NewGuid().ToString('N'))
-New-Item -ItemType Directory $folder | Out-Null
-$client = Join-Path $folder 'aion.bin'
-Copy-Item (Get-Command sleep -CommandType Application | Select-Object -First 1).Source $client
-$process = Start-Process $client -ArgumentList 3600 -WorkingDirectory $ClientRoot -PassThru
-"Aion client started (PID $($process.Id)) for $ServerHost`:$LoginPort"
+& (Join-Path $PSScriptRoot 'start-client.ps1') -ClientRoot $ClientRoot
+exit $LASTEXITCODE

@@ -119,7 +119,7 @@ public sealed class RealmServiceTests
     public async Task PortablePatchIsCheckedInstalledAndLaunched()
     {
         var app = TempFolder();
-        foreach (var script in Directory.GetFiles(Path.Combine(Stubs, "portable"))) File.Copy(script, Path.Combine(app, Path.GetFileName(script)));
+        foreach (var script in Directory.GetFiles(Path.Combine(Stubs, "portable")).Append(Path.Combine(Stubs, "scripts/start-client.ps1"))) File.Copy(script, Path.Combine(app, Path.GetFileName(script)));
         var feed = Directory.CreateDirectory(Path.Combine(app, "patch-feed")).FullName;
         var content = Directory.CreateDirectory(Path.Combine(app, "patch")).FullName;
         File.WriteAllText(Path.Combine(content, "patched.txt"), "core.2");
