@@ -18,7 +18,7 @@ if ($FeedPublicKey) {
     $signature = "$manifestPath.sig"
     if (-not (Test-Path $signature) -or -not $rsa.VerifyData($bytes, [IO.File]::ReadAllBytes($signature), 'SHA256', [Security.Cryptography.RSASignaturePadding]::Pkcs1)) { Fail 'the patch feed signature is invalid.' }
     if ($manifest.channel -cne $Channel) { Fail "the patch feed is not for channel $Channel." }
-} elseif ((Get-FileHash $manifestPath -Algorithm SHA256).Hash -ne $FeedSha256) { Fail 'the patch feed does not match its pinned SHA-256.' }
+} elseif ([Convert]::ToHexString([Security.Cryptography.SHA256]::HashData($bytes)) -ne $FeedSha256) { Fail 'the patch feed does not match its pinned SHA-256.' }
 $archive = Join-Path $feed $manifest.archive
 if (-not (Test-Path $archive -PathType Leaf)) { Fail "the patch archive $($manifest.archive) is missing." }
 $required = @{ packageId = $manifest.packageId; archiveSha256 = (Get-FileHash $archive -Algorithm SHA256).Hash.ToLowerInvariant() }

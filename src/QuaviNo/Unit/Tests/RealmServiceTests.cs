@@ -37,6 +37,15 @@ public sealed class RealmServiceTests
         return root;
     }
 
+    /// <summary>A server project folder holding the stand-in helper scripts under scripts/.</summary>
+    private static string LocalProject()
+    {
+        var app = TempFolder();
+        Directory.CreateDirectory(Path.Combine(app, "scripts"));
+        foreach (var script in Directory.GetFiles(Path.Combine(Stubs, "scripts"))) File.Copy(script, Path.Combine(app, "scripts", Path.GetFileName(script)));
+        return app;
+    }
+
     private static void StopClients()
     {
         foreach (var process in Process.GetProcessesByName("aion.bin")) using (process) { process.Kill(); process.WaitForExit(); }
@@ -77,9 +86,7 @@ public sealed class RealmServiceTests
     [TestMethod]
     public async Task LocalRealmStartsAndTheClientLaunchesOnce()
     {
-        var app = TempFolder();
-        Directory.CreateDirectory(Path.Combine(app, "scripts"));
-        foreach (var script in Directory.GetFiles(Path.Combine(Stubs, "scripts"))) File.Copy(script, Path.Combine(app, "scripts", Path.GetFileName(script)));
+        var app = LocalProject();
         var service = new RealmService(new LauncherSettings { ProjectRoot = app, ClientRoot = Client(Path.Combine(app, "client")) }, app);
         try
         {
@@ -102,9 +109,7 @@ public sealed class RealmServiceTests
     [TestMethod]
     public async Task OccupiedPortFailsTheServerStart()
     {
-        var app = TempFolder();
-        Directory.CreateDirectory(Path.Combine(app, "scripts"));
-        File.Copy(Path.Combine(Stubs, "scripts/local-server.ps1"), Path.Combine(app, "scripts/local-server.ps1"));
+        var app = LocalProject();
         var occupant = new TcpListener(IPAddress.Loopback, 7777);
         occupant.Start();
         try
