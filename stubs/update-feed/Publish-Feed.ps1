@@ -10,7 +10,7 @@ New-Item -ItemType Directory -Force $Out | Out-Null
 $name = "PrinoZa-Launcher-Setup-$Version.exe"
 $installer = Join-Path $Out $name
 $launcher = [IO.File]::ReadAllBytes((Resolve-Path $Payload))
-[IO.File]::WriteAllText($installer, (Get-Content (Join-Path $PSScriptRoot 'setup.sh') -Raw) + [Convert]::ToBase64String($launcher, 'InsertLineBreaks') + "`n")
+[IO.File]::WriteAllText($installer, (Get-Content (Join-Path $PSScriptRoot 'setup.sh') -Raw) + [Convert]::ToBase64String($launcher) + "`n")
 $now = [DateTime]::UtcNow
 $release = [ordered]@{
     schemaVersion = 1; product = 'ixdeno'; channel = 'stable'; sequence = $Sequence; version = $Version

@@ -17,7 +17,8 @@ namespace QuaviNo.Unit.Tests;
 [TestClass]
 public sealed class LauncherSelfUpdateTests
 {
-    private static readonly byte[] NewLauncher = Encoding.UTF8.GetBytes("launcher 1.0.1");
+    /// <summary>A launcher 1.0.1 of a few hundred bytes, longer than one line of base64.</summary>
+    private static readonly byte[] NewLauncher = Encoding.UTF8.GetBytes("launcher 1.0.1\n" + string.Join('\n', Enumerable.Range(0, 40).Select(line => $"line {line}")));
 
     [TestMethod]
     public async Task OnlyASignedFeedOffersAnUpdate()
