@@ -107,6 +107,30 @@ public sealed class RealmServiceTests
     }
 
     [TestMethod]
+    public async Task GraphicsProfileIsAppliedOnceConfirmedAndRevertedExactly()
+    {
+        var app = TempFolder();
+        var client = Client(Path.Combine(app, "client"));
+        var profile = Path.Combine(client, "system.ovr");
+        var original = "g_maxfps = 60 -- my cap\r\ng_gamma = 12\r\n"u8.ToArray();
+        File.WriteAllBytes(profile, original);
+        // Stands in for the game's own renderer hash, which only the real client has.
+        var renderer = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Path.Combine(client, "bin32/XRenderD3D9.dll"))));
+        var service = new RealmService(new LauncherSettings { ProjectRoot = app, ClientRoot = client }, app, new ClientInstallation(),
+            fixtureRenderSupport: _ => new RenderProfileDefinition(renderer, 240, "Unverified on this client.", Experimental: true));
+        Assert.IsTrue(await service.GetRenderProfileStatusAsync() is { Available: true, Applied: false, CanRevert: false, Experimental: true });
+        var refused = await Assert.ThrowsExactlyAsync<InvalidOperationException>(() => service.ChangeRenderProfileAsync(revert: false));
+        StringAssert.Contains(refused.Message, "Confirm");
+        CollectionAssert.AreEqual(original, File.ReadAllBytes(profile));
+        await service.ChangeRenderProfileAsync(revert: false, experimentalConfirmed: true);
+        Assert.AreEqual("g_maxfps = 240 -- my cap\r\ng_gamma = 12\r\n", File.ReadAllText(profile));
+        Assert.IsTrue(await service.GetRenderProfileStatusAsync() is { Applied: true, CanRevert: true });
+        await service.ChangeRenderProfileAsync(revert: true);
+        CollectionAssert.AreEqual(original, File.ReadAllBytes(profile));
+        Assert.IsTrue(await service.GetRenderProfileStatusAsync() is { Applied: false, CanRevert: false });
+    }
+
+    [TestMethod]
     public async Task OccupiedPortFailsTheServerStart()
     {
         var app = LocalProject();
