@@ -186,8 +186,8 @@ internal sealed class ClientRenderProfile
         BeforeStep?.Invoke("before-replace");
         ClosedGame();
         // Rechecked after the checkpoint: a file that appeared, vanished or changed since the
-        // first read stops the change before the swap.
-        var observed = Current(); if (observed.exists != current.exists || Hash(observed.bytes) != journal.OriginalSha256) throw new IOException("Settings changed during preparation. Your settings and backup were preserved.");
+        // first read stops the change before the swap and closes its journal.
+        var observed = Current(); if (observed.exists != current.exists || Hash(observed.bytes) != journal.OriginalSha256) { Save(journal with { Status = "reverted" }); throw new IOException("Settings changed during preparation. Your settings and backup were preserved."); }
         var target = Safe(@"system.ovr");
         if (current.exists)
         {
