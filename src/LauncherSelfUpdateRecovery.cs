@@ -15,7 +15,7 @@ internal static class LauncherSelfUpdateRecovery {
     // back.
     foreach (var registryView in new[] { RegistryView.Registry64, RegistryView.Registry32 }) {
       using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, registryView);
-      using var registration = baseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{7A7CB458-58BF-4D94-BD39-0BFCA9C55732}_is1", writable: false);
+      using var registration = baseKey.OpenSubKey(LauncherSelfUpdateStorage.RegistryKey, writable: false);
       if (registration == null) continue;
       if (!LauncherSelfUpdateStorage.ExpectedRegistrationName(registration.GetValue("DisplayName") as string, registration.GetValue("DisplayVersion") as string)) throw new InvalidDataException("The existing launcher registration needs repair with the official installer.");
       // The Inno Setup path is preferred over InstallLocation. The first non-blank value is
