@@ -45,9 +45,9 @@ public sealed partial class RealmService
     /// Returns whether a game client process is running, plus an Issue string when that state could
     /// not be determined; every caller here treats a non-null Issue as blocking.
     /// </summary>
-    private readonly Func<(bool RunningClient, string Issue)> inspectClients;
+    private readonly Func<(bool RunningClient, string? Issue)> inspectClients;
     private readonly TimeProvider clock;
-    private readonly Func<string, RenderProfileDefinition>? fixtureRenderSupport;
+    private readonly Func<string, RenderProfileDefinition?>? fixtureRenderSupport;
     /// <summary>
     /// Set only when a patch run ends Current or Installed, and cleared at the start of every patch
     /// run and after any failed portable launch.
@@ -121,9 +121,9 @@ public sealed partial class RealmService
     /// null arguments fall back to InspectClients and TimeProvider.System.
     /// </summary>
     internal RealmService(LauncherSettings configuration, string applicationRoot, ClientInstallation validator,
-        Func<(bool RunningClient, string Issue)>? clientInspector = null,
+        Func<(bool RunningClient, string? Issue)>? clientInspector = null,
         TimeProvider? timeProvider = null,
-        Func<string, RenderProfileDefinition>? fixtureRenderSupport = null)
+        Func<string, RenderProfileDefinition?>? fixtureRenderSupport = null)
     {
         settings = configuration;
         installation = validator;

@@ -3,4 +3,4 @@
  */
 namespace QuaviNo.Launcher;
 
-public sealed record RealmStatus(bool LoginOnline, bool GameOnline, bool ClientRunning, bool ClientPresent, string ClientVersion, string Issue, string? ClientProcessIssue = null);
+public sealed record RealmStatus(bool LoginOnline, bool GameOnline, bool ClientRunning, bool ClientPresent, string ClientVersion, string? Issue, string? ClientProcessIssue = null);

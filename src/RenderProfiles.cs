@@ -14,7 +14,7 @@ namespace QuaviNo.Launcher
         private const string SupportedRendererSha256 = "9694b0041cf14c01691c15e4058793b60ef36eebe2172eb85e00fcb39e0c98b5";
         private const int ExperimentalFpsTarget = 240;
 
-        internal static RenderProfileDefinition ForRenderer(string rendererSha256)
+        internal static RenderProfileDefinition? ForRenderer(string rendererSha256)
         {
             // The string comparison is ordinal and case-sensitive, so an uppercase digest or null
             // also returns null.
