@@ -2,10 +2,6 @@
  * Describes one launcher self-update release: its sequence, version, validity window, download
  * location, size and hashes.
  */
-using System.IO.Compression;
-using System.Net.Http;
-using System.Text.Json;
-
 namespace QuaviNo.Launcher;
 
 internal sealed record LauncherSelfUpdateRelease(

@@ -45,7 +45,7 @@ namespace QuaviNo.Launcher
         {
             if(!OperatingSystem.IsWindows())return false;
             root=Canonical(root);NoReparse(root);
-            foreach(var view in new[]{Microsoft.Win32.RegistryView.Registry64,Microsoft.Win32.RegistryView.Registry32})
+            foreach(var view in new[]{RegistryView.Registry64,RegistryView.Registry32})
             {
                 using var hive=RegistryKeyOpen(view);using var install=hive.OpenSubKey(RegistryKey,false);
                 // Prefers the "Inno Setup: App Path" value and falls back to "InstallLocation".

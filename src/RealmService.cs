@@ -132,14 +132,14 @@ public sealed partial class RealmService
         this.fixtureRenderSupport = fixtureRenderSupport;
         // Serves as the base against which relative ClientRoot and ProjectRoot settings are
         // resolved.
-        ApplicationRoot = System.IO.Path.GetFullPath(applicationRoot);
+        ApplicationRoot = Path.GetFullPath(applicationRoot);
         try
         {
             // A blank setting becomes an empty string, which the graphics and status paths test
             // with IsNullOrWhiteSpace before doing any work.
             ClientRoot = string.IsNullOrWhiteSpace(settings.ClientRoot)
                 ? ""
-                : System.IO.Path.GetFullPath(settings.ClientRoot, ApplicationRoot);
+                : Path.GetFullPath(settings.ClientRoot, ApplicationRoot);
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException)
         {
@@ -150,7 +150,7 @@ public sealed partial class RealmService
         // no server project to locate.
         ProjectRoot = IsPortable
             ? ApplicationRoot
-            : System.IO.Path.GetFullPath(settings.ProjectRoot, ApplicationRoot);
+            : Path.GetFullPath(settings.ProjectRoot, ApplicationRoot);
     }
 
     /// <summary>
