@@ -89,9 +89,9 @@ internal sealed class ClientRenderProfile
     /// </summary>
     private void ClosedGame()
     {
-        var e = inspect();
-        if (e.running) throw new InvalidOperationException("Close Aion yourself before changing graphics settings.");
-        if (e.issue is not null) throw new InvalidOperationException("Game state is unknown. Graphics settings were left unchanged.");
+        var game = inspect();
+        if (game.running) throw new InvalidOperationException("Close Aion yourself before changing graphics settings.");
+        if (game.issue is not null) throw new InvalidOperationException("Game state is unknown. Graphics settings were left unchanged.");
     }
     /// <summary>
     /// Validates the installation, then hashes the renderer DLL with a 16 MiB cap; the hash selects
@@ -99,8 +99,8 @@ internal sealed class ClientRenderProfile
     /// </summary>
     private string Renderer()
     {
-        var c = validate();
-        if (!c.Valid) throw new InvalidOperationException(c.Issue);
+        var client = validate();
+        if (!client.Valid) throw new InvalidOperationException(client.Issue);
         return Hash(Read(Safe("bin32/XRenderD3D9.dll"), 16 * 1024 * 1024));
     }
     /// <summary>

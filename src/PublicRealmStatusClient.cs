@@ -71,12 +71,12 @@ public sealed class PublicRealmStatusClient : IDisposable
             // any Content-Encoding is refused because decompression is disabled.
             if (response.Content.Headers.ContentLength > MaximumBytes || response.Content.Headers.ContentEncoding.Count > 0)
                 return PublicRealmSnapshot.Unknown("Public realm status report was rejected.");
-            await using var s = await response.Content.ReadAsStreamAsync(cancel.Token).ConfigureAwait(false);
+            await using var stream = await response.Content.ReadAsStreamAsync(cancel.Token).ConfigureAwait(false);
             using var body = new MemoryStream(); var buffer = new byte[2048];
             // Each read asks for at most MaximumBytes + 1 minus what is held, so the body never
             // grows more than one byte past the cap. For example, after 16384 bytes the slice is 1
             // byte, and any byte read makes 16385, which is rejected.
-            while (true) { var read = await s.ReadAsync(buffer.AsMemory(0, Math.Min(buffer.Length, MaximumBytes + 1 - (int)body.Length)), cancel.Token).ConfigureAwait(false); if (read == 0) break; body.Write(buffer, 0, read); if (body.Length > MaximumBytes) return PublicRealmSnapshot.Unknown("Public realm status report was rejected."); }
+            while (true) { var read = await stream.ReadAsync(buffer.AsMemory(0, Math.Min(buffer.Length, MaximumBytes + 1 - (int)body.Length)), cancel.Token).ConfigureAwait(false); if (read == 0) break; body.Write(buffer, 0, read); if (body.Length > MaximumBytes) return PublicRealmSnapshot.Unknown("Public realm status report was rejected."); }
             // Catches a timeout that fires just as the stream ends, so it is reported as timed out
             // instead of being parsed.
             cancel.Token.ThrowIfCancellationRequested();
