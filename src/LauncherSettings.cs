@@ -8,7 +8,6 @@
 using System.IO;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;

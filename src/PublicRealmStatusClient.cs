@@ -10,7 +10,6 @@
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text.Json;
 namespace QuaviNo.Launcher;
 

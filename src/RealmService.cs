@@ -15,7 +15,6 @@ using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace QuaviNo.Launcher;
